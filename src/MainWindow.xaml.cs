@@ -222,12 +222,12 @@ namespace Bedrock_Log_Viewer
       Directory.CreateDirectory(dayFolder);
 
       // The hour is on a 12-hour clock with AM/PM, e.g. 2:05 PM gives "02_05 PM.txt".
-      // FileMode.Create truncates a file that already has this name.
+      // FileMode.Append adds to a file that already has this name.
       string fileName = $"{now:hh_mm tt}.txt";
       string fullPath = Path.Combine(dayFolder, fileName);
 
       // FileShare.ReadWrite lets the search open this file while it is still being written.
-      var fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+      var fs = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
       _logWriter = new StreamWriter(fs) { AutoFlush = true };
     }
 
@@ -294,13 +294,12 @@ namespace Bedrock_Log_Viewer
       _logWriter?.WriteLine(line);
 
       // Output events arrive on background threads, while the collections and the text box belong
-      // to the UI thread. Lines that arrive during a search are written to the file but are not
-      // kept in _liveLines.
+      // to the UI thread. Lines that arrive during a search are kept in _liveLines for the live view.
       Dispatcher.Invoke(() =>
       {
+        _liveLines.Add(line);
         if (!_searchMode)
         {
-          _liveLines.Add(line);
           _allLogLines.Add(line);
           _viewSource.View.Refresh();
           UpdateLogTextBox();
