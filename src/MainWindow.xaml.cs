@@ -174,6 +174,8 @@ namespace Bedrock_Log_Viewer
       _rotateTimer?.Stop();
       _logWriter?.Flush();
       _logWriter?.Dispose();
+      // Nulled so that output still arriving from the stopped server is not written to a disposed writer.
+      _logWriter = null;
       // Dispose and null out performance counters
       _procCpuCounter?.Dispose();
       _procRamCounter?.Dispose();
@@ -201,6 +203,7 @@ namespace Bedrock_Log_Viewer
       {
         _logWriter?.Flush();
         _logWriter?.Dispose();
+        _logWriter = null;
       }
       catch {}
 
@@ -260,6 +263,7 @@ namespace Bedrock_Log_Viewer
         CreateNoWindow = true
       };
 
+      _serverProcess?.Dispose();
       _serverProcess = new Process
       {
         StartInfo = startInfo,
@@ -291,12 +295,12 @@ namespace Bedrock_Log_Viewer
 
     private void HandleConsoleLine(string line)
     {
-      _logWriter?.WriteLine(line);
-
-      // Output events arrive on background threads, while the collections and the text box belong
-      // to the UI thread. Lines that arrive during a search are kept in _liveLines for the live view.
+      // Output events arrive on background threads, while the log writer, the collections and the
+      // text box belong to the UI thread. Lines that arrive during a search are kept in _liveLines
+      // for the live view.
       Dispatcher.Invoke(() =>
       {
+        _logWriter?.WriteLine(line);
         _liveLines.Add(line);
         if (!_searchMode)
         {
