@@ -347,8 +347,8 @@ namespace Bedrock_Log_Viewer
         // An empty keyword or a missing Logs folder returns to the live view, rebuilt from
         // _liveLines.
         _searchMode = false;
-        foreach (var l in _liveLines)
-          _allLogLines.Add(l);
+        foreach (var line in _liveLines)
+          _allLogLines.Add(line);
       }
 
       _viewSource.View.Refresh();
@@ -443,17 +443,17 @@ namespace Bedrock_Log_Viewer
     // Helper to find the performance counter instance name for a process
     private static string GetProcessInstanceName(Process process)
     {
-      var pcg = new System.Diagnostics.PerformanceCounterCategory("Process");
-      var instanceNames = pcg.GetInstanceNames();
+      var processCategory = new System.Diagnostics.PerformanceCounterCategory("Process");
+      var instanceNames = processCategory.GetInstanceNames();
       string processName = System.IO.Path.GetFileNameWithoutExtension(process.ProcessName);
       // Several processes with the same name get instance names "name", "name#1" and so on, so
       // each candidate's "ID Process" is compared with the process id. If none matches, the bare
       // name is returned.
-      foreach (var iname in instanceNames.Where(i => i.StartsWith(processName)).ToArray())
+      foreach (var instanceName in instanceNames.Where(i => i.StartsWith(processName)).ToArray())
       {
-        using var counter = new PerformanceCounter("Process", "ID Process", iname, true);
+        using var counter = new PerformanceCounter("Process", "ID Process", instanceName, true);
         if ((int)counter.RawValue == process.Id)
-          return iname;
+          return instanceName;
       }
       return processName;
     }
