@@ -109,8 +109,7 @@ namespace Bedrock_Log_Viewer
     private void BrowseServerFolder_Click(object sender, RoutedEventArgs e)
     {
       AskForServerFolder();
-      var settings = Properties.Settings.Default;
-      ServerFolderText.Text = settings.ServerFolder;
+      ServerFolderText.Text = Properties.Settings.Default.ServerFolder;
     }
 
     private void Discord_Click(object sender, RoutedEventArgs e)
@@ -443,16 +442,16 @@ namespace Bedrock_Log_Viewer
     // Helper to find the performance counter instance name for a process
     private static string GetProcessInstanceName(Process process)
     {
-      var processCategory = new System.Diagnostics.PerformanceCounterCategory("Process");
+      var processCategory = new PerformanceCounterCategory("Process");
       var instanceNames = processCategory.GetInstanceNames();
-      string processName = System.IO.Path.GetFileNameWithoutExtension(process.ProcessName);
+      string processName = Path.GetFileNameWithoutExtension(process.ProcessName);
       // Several processes with the same name get instance names "name", "name#1" and so on, so
       // each candidate's "ID Process" is compared with the process id. If none matches, the bare
       // name is returned.
-      foreach (var instanceName in instanceNames.Where(i => i.StartsWith(processName)).ToArray())
+      foreach (var instanceName in instanceNames.Where(i => i.StartsWith(processName)))
       {
         using var counter = new PerformanceCounter("Process", "ID Process", instanceName, true);
-        if ((int)counter.RawValue == process.Id)
+        if (counter.RawValue == process.Id)
           return instanceName;
       }
       return processName;
